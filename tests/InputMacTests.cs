@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using NUnit.Framework;
+using Quaravel.API;
+using Quaravel.Plugin.MacInput;
+
+[TestFixture]
+public class InputMacTests
+{
+	[DllImport( "libc" )]
+	private static extern int pipe( int[] fds );
+
+	[DllImport( "libc" )]
+	private static extern int dup2( int oldfd, int newfd );
+
+	[DllImport( "libc" )]
+	private static extern int write( int fd, byte[] buf, int count );
+
+	private int m_Pipe;
+	private InputMac m_Input;
+	private List< string > m_Heard = new List< string >( );
+
+	[TestFixtureSetUp]
+	public void pipeStandardInput( )
+	{
+		int[] fds = new int[ 2 ];
+		pipe( fds );
+		dup2( fds[ 0 ], 0 );
+		m_Pipe = fds[ 1 ];
+	}
+
+	[SetUp]
+	public void start( )
+	{
+		m_Heard.Clear( );
+		m_Input = new InputMac( );
+		m_Input.init( );
+	}
+
+	[TearDown]
+	public void stop( )
+	{
+		m_Input.shutdown( );
+	}
+
+	private void send( string lines )
+	{
+		byte[] bytes = Encoding.ASCII.GetBytes( lines );
+		write( m_Pipe, bytes, bytes.Length );
+	}
+
+	private bool waitFor( Func< bool > done )
+	{
+		DateTime deadline = DateTime.Now.AddSeconds( 5 );
+		while ( !done( ) && DateTime.Now < deadline )
+			Thread.Sleep( 10 );
+		return done( );
+	}
+
+	private void hear( string what )
+	{
+		lock ( m_Heard )
+			m_Heard.Add( what );
+	}
+
+	private void expect( params string[] heard )
+	{
+		waitFor( ( ) => { lock ( m_Heard ) return m_Heard.Contains( heard[ heard.Length - 1 ] ); } );
+		lock ( m_Heard )
+		{
+			CollectionAssert.AreEqual( heard, m_Heard );
+			m_Heard.Clear( );
+		}
+	}
+
+	private int listenKeys( string listener )
+	{
+		return m_Input.addKeyListener( ( key, down ) => hear( listener + key.code + ( down ? " down" : " up" ) ) );
+	}
+
+	[Test]
+	public void interceptedKeyReachesKeyListener( )
+	{
+		listenKeys( "" );
+		m_Input.startInterceptKey( new InputEvent.KeyEvent( "k12", "Key 12" ), true );
+		send( "13 0 1\n12 0 1\n13 0 0\n12 0 0\n" );
+		expect( "k12 down", "k12 up" );
+	}
+}
