@@ -89,4 +89,12 @@ public class InputMacTests
 		send( "13 0 1\n12 0 1\n13 0 0\n12 0 0\n" );
 		expect( "k12 down", "k12 up" );
 	}
+
+	[Test]
+	public void inputMovesLastEventTime( )
+	{
+		DateTime before = m_Input.getLastEventTime( );
+		send( "3 2 1\n" );
+		Assert.IsTrue( waitFor( ( ) => m_Input.getLastEventTime( ) > before ) );
+	}
 }

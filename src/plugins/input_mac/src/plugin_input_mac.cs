@@ -104,6 +104,7 @@ namespace Quaravel.Plugin.MacInput
 			{
 				if ( input_getEvent( ref code, ref type, ref down ) > 0 )
 				{
+					m_LastEventTime = DateTime.Now;
 					string name = "";
 					if ( m_blnGrabbing )
 					{
