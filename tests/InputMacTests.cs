@@ -97,4 +97,61 @@ public class InputMacTests
 		send( "3 2 1\n" );
 		Assert.IsTrue( waitFor( ( ) => m_Input.getLastEventTime( ) > before ) );
 	}
+
+	private InputEvent grab( string line )
+	{
+		bool grabbed = false;
+		Thread writer = new Thread( ( ) => { while ( !grabbed ) { send( line ); Thread.Sleep( 50 ); } } );
+		writer.Start( );
+		InputEvent evt = m_Input.grabEvent( 5000 );
+		grabbed = true;
+		writer.Join( );
+		return evt;
+	}
+
+	[Test]
+	public void grabEventReturnsNextInputWithItsName( )
+	{
+		InputEvent none = m_Input.grabEvent( 200 );
+		Assert.IsTrue( none.key == null && none.button == null );
+		InputEvent button = grab( "5 2 1\n" );
+		Assert.AreEqual( "5 Button 5", button.button.code + " " + button.button.name );
+		InputEvent key = grab( "21 0 1\n" );
+		Assert.AreEqual( "k21 Key 21", key.key.code + " " + key.key.name );
+		InputEvent special = grab( "56 1 1\n" );
+		Assert.AreEqual( "s56 Special 56", special.key.code + " " + special.key.name );
+	}
+
+	[Test]
+	public void interceptionsAreCountedAndKeyListenersRemoved( )
+	{
+		InputEvent.KeyEvent k12 = new InputEvent.KeyEvent( "k12", "Key 12" );
+		m_Input.startInterceptKey( k12, true );
+		m_Input.startInterceptKey( k12, true );
+		m_Input.startInterceptKey( new InputEvent.KeyEvent( "k13", "Key 13" ), true );
+		int removed = listenKeys( "a " );
+		listenKeys( "b " );
+		m_Input.endInterceptKey( k12 );
+		send( "12 0 1\n" );
+		expect( "a k12 down", "b k12 down" );
+		m_Input.endInterceptKey( k12 );
+		m_Input.removeKeyListener( removed );
+		send( "12 0 0\n13 0 1\n" );
+		expect( "b k13 down" );
+	}
+
+	[Test]
+	public void mouseButtonsReachMouseListenerUntilRemoved( )
+	{
+		int listener = m_Input.addMouseListener( ( button, down ) => hear( "button " + button.code + ( down ? " down" : " up" ) ) );
+		send( "3 2 1\n" );
+		expect( "button 3 down" );
+		m_Input.startInterceptKey( new InputEvent.KeyEvent( "k12", "Key 12" ), true );
+		send( "3 2 0\n" );
+		expect( "button 3 up" );
+		m_Input.removeMouseListener( listener );
+		listenKeys( "" );
+		send( "4 2 1\n12 0 1\n" );
+		expect( "k12 down" );
+	}
 }
