@@ -19,6 +19,15 @@ public class InputMacTests
 	[DllImport( "libc" )]
 	private static extern int write( int fd, byte[] buf, int count );
 
+	[DllImport( "libc" )]
+	private static extern int read( int fd, byte[] buf, int count );
+
+	[DllImport( "libc" )]
+	private static extern int dup( int fd );
+
+	[DllImport( "libc" )]
+	private static extern int close( int fd );
+
 	private int m_Pipe;
 	private InputMac m_Input;
 	private List< string > m_Heard = new List< string >( );
@@ -76,6 +85,24 @@ public class InputMacTests
 		}
 	}
 
+	private string passedOn( Action act, string last )
+	{
+		int[] fds = new int[ 2 ];
+		pipe( fds );
+		int stdout = dup( 1 );
+		dup2( fds[ 1 ], 1 );
+		act( );
+		string passed = "";
+		byte[] buf = new byte[ 256 ];
+		while ( !passed.EndsWith( last ) )
+			passed += Encoding.ASCII.GetString( buf, 0, read( fds[ 0 ], buf, buf.Length ) );
+		dup2( stdout, 1 );
+		close( stdout );
+		close( fds[ 0 ] );
+		close( fds[ 1 ] );
+		return passed;
+	}
+
 	private int listenKeys( string listener )
 	{
 		return m_Input.addKeyListener( ( key, down ) => hear( listener + key.code + ( down ? " down" : " up" ) ) );
@@ -88,6 +115,16 @@ public class InputMacTests
 		m_Input.startInterceptKey( new InputEvent.KeyEvent( "k12", "Key 12" ), true );
 		send( "13 0 1\n12 0 1\n13 0 0\n12 0 0\n" );
 		expect( "k12 down", "k12 up" );
+		InputEvent.KeyEvent s56 = new InputEvent.KeyEvent( "s56", "Special 56" );
+		m_Input.startInterceptKey( s56, true );
+		string passed = passedOn( ( ) =>
+		{
+			send( "56 0 1\n56 1 1\n" );
+			expect( "s56 down" );
+			m_Input.endInterceptKey( s56 );
+			send( "56 1 0\n13 0 1\n" );
+		}, "13 0 1\n" );
+		Assert.AreEqual( "passed on: 56 0 1\npassed on: 56 1 0\npassed on: 13 0 1\n", passed );
 	}
 
 	[Test]

@@ -69,8 +69,9 @@ namespace Quaravel.Plugin.MacInput
 		private Thread m_Thread;
 		private Thread m_ThreadProcess;
 
-		private void translateKey( InputEvent.KeyEvent key, ref int code )
+		private void translateKey( InputEvent.KeyEvent key, ref int code, ref int type )
 		{
+			type = key.code.StartsWith( "s" ) ? 1 : 0;
 			code = Tools.toInt( key.code.Substring( 1 ) );
 		}
 
@@ -262,7 +263,7 @@ namespace Quaravel.Plugin.MacInput
 				return;
 			}
 			int code = 0, type = 0;
-			translateKey( key, ref code );
+			translateKey( key, ref code, ref type );
 			if ( exclusive )
 				input_suppress( code, type );
 			m_Interceptions.Add( new Interception( key, exclusive ) );
@@ -276,7 +277,7 @@ namespace Quaravel.Plugin.MacInput
 				if ( !it.remove( ) )
 					return;
 				int code = 0, type = 0;
-				translateKey( it.key, ref code );
+				translateKey( it.key, ref code, ref type );
 				input_stopsuppress( code, type );
 				m_Interceptions.Remove( it );
 			}
