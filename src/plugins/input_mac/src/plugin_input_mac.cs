@@ -117,16 +117,13 @@ namespace Quaravel.Plugin.MacInput
 					switch ( type )
 					{
 						case 0:
-							InputEvent.KeyEvent kevent = new InputEvent.KeyEvent( "k" + code, name );
-							evt = new InputEvent( kevent );
+							evt = new InputEvent( new InputEvent.KeyEvent( "k" + code, name ) );
 							break;
 						case 1:
-							InputEvent.KeyEvent skevent = new InputEvent.KeyEvent( "s" + code, name );
-							evt = new InputEvent( skevent );
+							evt = new InputEvent( new InputEvent.KeyEvent( "s" + code, name ) );
 							break;
 						case 2:
-							InputEvent.MouseButtonEvent mbevent = new InputEvent.MouseButtonEvent( code, name );
-							evt = new InputEvent( mbevent );
+							evt = new InputEvent( new InputEvent.MouseButtonEvent( code, name ) );
 							break;
 					}
 					if ( m_blnGrabbing )
