@@ -171,8 +171,7 @@ namespace Quaravel.Plugin.MacInput
 
 		public void init( )
 		{
-			bool enabled = accessibilityApiEnabled( );
-			if ( !enabled )
+			if ( !accessibilityApiEnabled( ) )
 				accessibilityDialog( );
 			if ( input_init( ) == 0 )
 				throw new Exception( "Could not initialize input!" );
